@@ -68,14 +68,14 @@ namespace PatchSystem
                 {
                     break;
                 }
-                // Splitting on a single space means any key or hash holding a space yields more
-                // than two parts, and that line is silently dropped.
-                string[] array = text.Split(" ".ToCharArray());
-                if (array.Length == 2)
+                // A hash never holds a space, so the line is taken apart at its last space and a
+                // path may hold spaces; a line with no space is skipped.
+                int index = text.LastIndexOf(' ');
+                if (index >= 0)
                 {
                     // Add throws on a repeated key, so a saved list with duplicate paths fails to
                     // load partway through.
-                    m_dictionaryPatchSource.Add(array[0], array[1]);
+                    m_dictionaryPatchSource.Add(text.Substring(0, index), text.Substring(index + 1));
                 }
             }
         }
@@ -86,16 +86,15 @@ namespace PatchSystem
             {
                 return;
             }
-            // Keys are made relative by removing every occurrence of this normalized root, so a
-            // file under "C:/Game" becomes "/Data/a.bin"; source and target must therefore be
+            // Keys are made relative by cutting this normalized root from the start of each path,
+            // so a file under "C:/Game" becomes "/Data/a.bin"; source and target must therefore be
             // built from roots with the same form for their keys to match.
             m_stringPatchRootDir = i_stringRootDir.Replace("\\", "/");
             m_dictionaryPatchSource.Clear();
             foreach (string item in EnumeratePatchFiles(m_stringPatchRootDir))
             {
                 string mD5FromFile = GetMD5FromFile(item);
-                // Add throws if two files reduce to the same relative key.
-                m_dictionaryPatchSource.Add(item.Replace(m_stringPatchRootDir, ""), mD5FromFile);
+                m_dictionaryPatchSource.Add(item.Substring(m_stringPatchRootDir.Length), mD5FromFile);
             }
         }
 
@@ -110,7 +109,7 @@ namespace PatchSystem
             foreach (string item in EnumeratePatchFiles(m_stringPatchRootDir))
             {
                 string mD5FromFile = GetMD5FromFile(item);
-                m_dictionaryPatchTarget.Add(item.Replace(m_stringPatchRootDir, ""), mD5FromFile);
+                m_dictionaryPatchTarget.Add(item.Substring(m_stringPatchRootDir.Length), mD5FromFile);
             }
         }
 

@@ -50,6 +50,27 @@ namespace PatchSystem.Tests
         }
 
         [Fact]
+        public void KeyKeepsTheRootNameWhereItRecursInAFileName()
+        {
+            WriteFile("v1/readme-v1.txt", "y");
+            string stringCurrentDir = Directory.GetCurrentDirectory();
+            PatchManager patchManager = new PatchManager();
+            Directory.SetCurrentDirectory(m_stringTempDir);
+            try
+            {
+                patchManager.BuildPatchSource("v1");
+                patchManager.BuildPatchTarget("v1");
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(stringCurrentDir);
+            }
+
+            Assert.Equal(new[] { "/readme-v1.txt" }, patchManager.PatchSourceFiles);
+            Assert.Equal(new[] { "/readme-v1.txt" }, patchManager.PatchTargetFiles);
+        }
+
+        [Fact]
         public void SavedListLoadsBackTheSameEntries()
         {
             WriteFile("v1/a.txt", "abc");
@@ -66,6 +87,17 @@ namespace PatchSystem.Tests
             patchManager.SavePatchSource(stringListAgain);
 
             Assert.Equal(File.ReadAllText(stringList), File.ReadAllText(stringListAgain));
+        }
+
+        [Fact]
+        public void LoadTakesALineApartAtItsLastSpaceAndSkipsOneWithNone()
+        {
+            PatchManager patchManager = new PatchManager();
+
+            patchManager.LoadPatchSoruceFromMemory(System.Text.Encoding.UTF8.GetBytes("nospace\n/my file.txt " + m_stringMD5Abc + "\n"));
+
+            Assert.Equal(new[] { "/my file.txt" }, patchManager.PatchSourceFiles);
+            Assert.Throws<ArgumentException>(() => patchManager.LoadPatchSoruceFromMemory(System.Text.Encoding.UTF8.GetBytes("/a.txt A\n/a.txt B\n")));
         }
 
         [Fact]
