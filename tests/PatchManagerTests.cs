@@ -33,7 +33,7 @@ namespace PatchSystem.Tests
         public void BuildKeysEveryFileByItsPathAfterTheRootWithItsMD5()
         {
             WriteFile("v1/a.txt", "abc");
-            string stringB = WriteFile("v1/sub/b.txt", "new");
+            WriteFile("v1/sub/b.txt", "new");
             string stringRoot = Path.Combine(m_stringTempDir, "v1");
             string stringList = Path.Combine(m_stringTempDir, "list.txt");
             PatchManager patchManager = new PatchManager();
@@ -45,7 +45,7 @@ namespace PatchSystem.Tests
 
             Assert.Equal(new[] { "/a.txt", "/sub/b.txt" }, patchManager.PatchSourceFiles.OrderBy(s => s, StringComparer.Ordinal));
             Assert.Equal(new[] { "/a.txt", "/sub/b.txt" }, patchManager.PatchTargetFiles.OrderBy(s => s, StringComparer.Ordinal));
-            Assert.Equal(new[] { "/a.txt " + m_stringMD5Abc, "/sub/b.txt " + PatchManager.GetMD5FromFile(stringB) },
+            Assert.Equal(new[] { "/a.txt " + m_stringMD5Abc, "/sub/b.txt 22AF645D1859CB5CA6DA0C484F1F37EA" },
                 File.ReadAllLines(stringList).OrderBy(s => s, StringComparer.Ordinal));
         }
 
