@@ -153,10 +153,9 @@ namespace PatchSystem
                 }
             }
             string[] files = Directory.GetFiles(i_stringPath);
-            string[] array = files;
-            foreach (string text in array)
+            foreach (string file in files)
             {
-                yield return text.Replace("\\", "/");
+                yield return file.Replace("\\", "/");
             }
         }
 
