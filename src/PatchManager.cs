@@ -167,13 +167,13 @@ namespace PatchSystem
                 {
                     using (MD5CryptoServiceProvider mD5CryptoServiceProvider = new MD5CryptoServiceProvider())
                     {
-                        byte[] array = mD5CryptoServiceProvider.ComputeHash(stream);
+                        byte[] hash = mD5CryptoServiceProvider.ComputeHash(stream);
                         System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
-                        for (int i = 0; i < array.Length; i++)
+                        for (int i = 0; i < hash.Length; i++)
                         {
                             // Each byte becomes two uppercase hex digits, giving a 32-character
                             // string for the 16-byte MD5.
-                            stringBuilder.Append(array[i].ToString("X2"));
+                            stringBuilder.Append(hash[i].ToString("X2"));
                         }
                         return stringBuilder.ToString();
                     }
